@@ -96,7 +96,9 @@ namespace PELTELOR.ElreVia.Utilities
             if (result == Kernel32.INVALID_FILE_ATTRIBUTES)
             {
                 attributes = 0;
-                return Marshal.GetLastWin32Error();
+                int error = Marshal.GetLastWin32Error();
+                // A missing directory is a path that is not found, as for the framework's Directory.
+                return error == (int)Kernel32Error.FileNotFound ? (int)Kernel32Error.PathNotFound : error;
             }
             attributes = (FileAttributes)result;
             return attributes.HasFlag(FileAttributes.Directory) ? 0 : (int)Kernel32Error.Directory;

@@ -1,7 +1,9 @@
 /*
  * Stand-in for Win32's kernel32.dll on Linux: exactly the functions that
  * PELTELOR.ElreVia.PInvoke.Kernel32 declares, on POSIX calls. Mono loads it as
- * libkernel32.so from the folder of the assembly that declares the P/Invoke.
+ * libkernel32.so from the folder of the assembly that declares the P/Invoke;
+ * src/PELTELOR.ElreVia.Utilities.dll.config maps kernel32.dll to it, since
+ * Mono's own config maps kernel32.dll to the runtime itself.
  *
  * Strings are UTF-16 (the declarations are Unicode); the "\\?\" prefix is
  * dropped and '\' is read as a separator. A failure returns the Win32 failure
