@@ -1,10 +1,28 @@
 using System;
 using System.IO;
+using System.Security.Cryptography.X509Certificates;
 
 namespace PELTELOR.ElreVia.Utilities.SignedZipArchive
 {
     public static class AuthZipArchive
     {
+        /// <summary>
+        /// Signs the archive in place with the certificate's RSA key: the signing block goes
+        /// between the entries and the central directory. With a timestamp server URL, the
+        /// block also holds an RFC 3161 timestamp and the TSA's certificate.
+        /// </summary>
+        public static void Sign(Stream archive, X509Certificate2 signingCertificate, string stTsaTimestampServiceUrl)
+        {
+            var creator = new SignatureBlockCreator(archive);
+            var strategy = new LocalSigningStrategy();
+            byte[] timeStamp = strategy.RetrieveTimeStampUsingServer(creator.CalculateHashForTimeStamping(), stTsaTimestampServiceUrl, out X509Certificate2 tsaCertificate);
+            if (tsaCertificate != null)
+                creator.CreateForArchive(signingCertificate, timeStamp, tsaCertificate);
+            else
+                creator.CreateForArchive(signingCertificate);
+            creator.WriteToArchive(strategy.CreateSignature(creator.CreateHashForSignature(), signingCertificate));
+        }
+
         private const uint EndOfCentralDirectorySignature = 0x06054b50;
         private const int EndOfCentralDirectorySize = 22;
 

@@ -27,8 +27,7 @@ namespace PELTELOR.ElreVia.Utilities.SignedZipArchive
                 Org.BouncyCastle.X509.X509Certificate tsaCertificate = null;
                 RFC3161TimestampProvider tsTimestampProvider = new RFC3161TimestampProvider(stTsaTimestampServiceUrl);
                 TimeStampResponse timestampResponse = tsTimestampProvider.GetTimestampForHash(hash, "SHA256", out tsaCertificate);
-                tsaCert = new X509Certificate2();
-                tsaCert.Import(tsaCertificate.GetEncoded());
+                tsaCert = new X509Certificate2(tsaCertificate.GetEncoded());
                 return timestampResponse.GetEncoded();
             }
             else
