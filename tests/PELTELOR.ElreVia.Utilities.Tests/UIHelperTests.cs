@@ -8,20 +8,28 @@ namespace PELTELOR.ElreVia.Utilities.Tests
 {
     public class UIHelperTests
     {
+        /// <summary>
+        /// A shown form holding a panel with a focused text box.
+        /// </summary>
+        private static Form ShowForm(out Panel panel, out TextBox textBox)
+        {
+            var form = new Form();
+            panel = new Panel();
+            textBox = new TextBox();
+            panel.Controls.Add(textBox);
+            form.Controls.Add(panel);
+            form.Show();
+            Application.DoEvents();
+            textBox.Focus();
+            Application.DoEvents();
+            return form;
+        }
+
         [Fact]
         public void FocusedTextBoxAndItsParentsInnermostFirst()
         {
-            using (var form = new Form())
+            using (Form form = ShowForm(out Panel panel, out TextBox textBox))
             {
-                var panel = new Panel();
-                var textBox = new TextBox();
-                panel.Controls.Add(textBox);
-                form.Controls.Add(panel);
-                form.Show();
-                Application.DoEvents();
-                textBox.Focus();
-                Application.DoEvents();
-
                 Assert.Equal(new Control[] { textBox, panel, form }, UIHelper.GetFocusedUiElements<Control>().ToArray());
                 Assert.Same(textBox, UIHelper.GetFirstFocusedUiElement<TextBox>());
                 Assert.Same(panel, UIHelper.GetFirstFocusedUiElement<Panel>());
@@ -52,14 +60,8 @@ namespace PELTELOR.ElreVia.Utilities.Tests
         [Fact]
         public void IsShownNeedsEveryParentVisible()
         {
-            using (var form = new Form())
+            using (ShowForm(out Panel panel, out TextBox textBox))
             {
-                var panel = new Panel();
-                var textBox = new TextBox();
-                panel.Controls.Add(textBox);
-                form.Controls.Add(panel);
-                form.Show();
-
                 Assert.True(UIHelper.IsShown(textBox));
                 panel.Visible = false;
                 Assert.False(UIHelper.IsShown(textBox));
