@@ -85,13 +85,9 @@ namespace TimestampServer
                 {
                     context = _listener.GetContext();
                 }
-                catch (Exception) when (!_listener.IsListening)
+                catch (Exception)
                 {
-                    return;
-                }
-                catch (HttpListenerException)
-                {
-                    return;
+                    return; // closed
                 }
 
                 try
