@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 
 namespace ELREVIA.InstallerSupport
@@ -9,8 +10,8 @@ namespace ELREVIA.InstallerSupport
     public class CommandLine
     {
         /// <summary>
-        /// Arguments after the program itself that are no options (an option starts with '-').
+        /// Arguments after the program itself that are no options (an option starts with '-'), as full paths.
         /// </summary>
-        public string[] Subjects { get; } = Environment.GetCommandLineArgs().Skip(1).Where(arg => !arg.StartsWith("-")).ToArray();
+        public string[] Subjects { get; } = Environment.GetCommandLineArgs().Skip(1).Where(arg => !arg.StartsWith("-")).Select(Path.GetFullPath).ToArray();
     }
 }

@@ -13,7 +13,7 @@
 #define _GNU_SOURCE
 #include <dirent.h>
 #include <errno.h>
-#include <fnmatch.h>
+#include <ctype.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -200,6 +200,43 @@ static uint32_t attributes_of(const struct stat *st)
     return attributes ? attributes : FILE_ATTRIBUTE_NORMAL;
 }
 
+/* Win32 refuses to delete an entry with the read-only attribute, whoever asks. */
+static int is_read_only(const char *path)
+{
+    struct stat st;
+    return stat(path, &st) == 0 && (attributes_of(&st) & FILE_ATTRIBUTE_READONLY);
+}
+
+/* Win32 wildcards: '*' any run of characters, '?' one character, the rest compared
+   case-insensitively; "*.*" matches every name, also one without a dot. */
+static int matches(const char *pattern, const char *name)
+{
+    if (strcmp(pattern, "*.*") == 0)
+        return 1;
+    const char *star = NULL, *resume = NULL;
+    while (*name) {
+        if (*pattern == '*') {
+            star = pattern++;
+            resume = name;
+        } else if (*pattern == '?' || tolower((unsigned char)*pattern) == tolower((unsigned char)*name)) {
+            if (*pattern++ == '?')
+                while ((name[1] & 0xC0) == 0x80)
+                    name++; /* the rest of a UTF-8 character */
+            name++;
+        } else if (star) {
+            pattern = star + 1;
+            do
+                resume++;
+            while ((*resume & 0xC0) == 0x80);
+            name = resume;
+        } else
+            return 0;
+    }
+    while (*pattern == '*')
+        pattern++;
+    return *pattern == 0;
+}
+
 static void to_filetime(time_t t, uint32_t filetime[2])
 {
     /* 100-nanosecond intervals since 1601-01-01 */
@@ -222,6 +259,8 @@ int RemoveDirectoryW(const WCHAR *lpPathName)
     char *path = to_posix_path(lpPathName);
     if (!path)
         return finish(0, ENOMEM, NULL);
+    if (is_read_only(path))
+        return finish(0, EACCES, path);
     return finish(rmdir(path) == 0, errno, path);
 }
 
@@ -230,6 +269,8 @@ int DeleteFileW(const WCHAR *lpFileName)
     char *path = to_posix_path(lpFileName);
     if (!path)
         return finish(0, ENOMEM, NULL);
+    if (is_read_only(path))
+        return finish(0, EACCES, path);
     return finish(unlink(path) == 0, errno, path);
 }
 
@@ -259,14 +300,13 @@ int SetFileAttributesW(const WCHAR *lpFileName, uint32_t dwFileAttributes)
     return finish(chmod(path, mode) == 0, errno, path);
 }
 
-/* Fills data from the next entry that matches the pattern, case-insensitively as Win32 does;
-   0 with ERROR_NO_MORE_FILES at the end. */
+/* Fills data from the next entry that matches the pattern; 0 with ERROR_NO_MORE_FILES at the end. */
 static int next_match(FIND_STATE *state, WIN32_FIND_DATAW *data)
 {
     struct dirent *entry;
     errno = 0;
     while ((entry = readdir(state->dir)) != NULL) {
-        if (fnmatch(state->pattern, entry->d_name, FNM_CASEFOLD) != 0)
+        if (!matches(state->pattern, entry->d_name))
             continue;
         size_t length = strlen(state->folder) + strlen(entry->d_name) + 2;
         char *full = malloc(length);
@@ -276,8 +316,10 @@ static int next_match(FIND_STATE *state, WIN32_FIND_DATAW *data)
         snprintf(full, length, "%s/%s", state->folder, entry->d_name);
         int found = stat(full, &st) == 0;
         free(full);
-        if (!found)
-            continue; /* gone since readdir, or a dangling link */
+        if (!found) {
+            errno = 0; /* gone since readdir, or a dangling link: skipped, not an error */
+            continue;
+        }
         memset(data, 0, sizeof(*data));
         data->dwFileAttributes = attributes_of(&st);
         to_filetime(st.st_ctime, data->ftCreationTime);

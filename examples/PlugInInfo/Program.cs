@@ -20,7 +20,7 @@ namespace PlugInInfo
             var manager = (InstallerAppDomainManager)domain.CreateInstanceFromAndUnwrap(typeof(InstallerAppDomainManager).Assembly.Location, typeof(InstallerAppDomainManager).FullName);
             manager.SetSorting(args.Contains("-sort"));
 
-            string[] subjects = new CommandLine().Subjects.Select(Path.GetFullPath).ToArray();
+            string[] subjects = new CommandLine().Subjects;
             string outputFile = Path.GetTempFileName();
             string exceptionFile = Path.GetTempFileName();
             try

@@ -22,7 +22,7 @@ namespace TimestampServer
     public sealed class TimestampServer : IDisposable
     {
         private readonly HttpListener _listener = new HttpListener();
-        private readonly TimeStampResponseGenerator _responseGenerator;
+        private readonly TimeStampTokenGenerator _tokenGenerator;
         private long _serialNumber;
 
         public string Url { get; }
@@ -35,9 +35,8 @@ namespace TimestampServer
         {
             AsymmetricCipherKeyPair keys = CreateKeyPair();
             Certificate = CreateCertificate("CN=Test Timestamp Authority", keys, timeStamping: true);
-            var tokenGenerator = new TimeStampTokenGenerator(keys.Private, Certificate, TspAlgorithms.Sha256, "1.3.6.1.4.1.99999.1");
-            tokenGenerator.SetCertificates(CollectionUtilities.CreateStore(new List<X509Certificate> { Certificate }));
-            _responseGenerator = new TimeStampResponseGenerator(tokenGenerator, TspAlgorithms.Allowed);
+            _tokenGenerator = new TimeStampTokenGenerator(keys.Private, Certificate, TspAlgorithms.Sha256, "1.3.6.1.4.1.99999.1");
+            _tokenGenerator.SetCertificates(CollectionUtilities.CreateStore(new List<X509Certificate> { Certificate }));
 
             if (port == 0)
             {
@@ -114,7 +113,9 @@ namespace TimestampServer
             var body = new MemoryStream();
             context.Request.InputStream.CopyTo(body);
             var request = new TimeStampRequest(body.ToArray());
-            TimeStampResponse response = _responseGenerator.Generate(request, BigInteger.ValueOf(Interlocked.Increment(ref _serialNumber)), DateTime.UtcNow);
+            // A response generator keeps its status text between replies, so each request gets its own.
+            var responseGenerator = new TimeStampResponseGenerator(_tokenGenerator, TspAlgorithms.Allowed);
+            TimeStampResponse response = responseGenerator.Generate(request, BigInteger.ValueOf(Interlocked.Increment(ref _serialNumber)), DateTime.UtcNow);
             byte[] reply = response.GetEncoded();
             context.Response.ContentType = "application/timestamp-reply";
             context.Response.ContentLength64 = reply.Length;

@@ -79,8 +79,10 @@ namespace PELTELOR.ElreVia.Utilities.Tests
         public void PlugInInfoExamplePrintsTheReport()
         {
             string sampleDir = Path.Combine(BinDir, "SamplePlugIn");
-            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(BinDir, "PlugInInfo.exe") + "\" -sort \"" + Path.Combine(sampleDir, "SamplePlugIn.dll") + "\"")
+            // Given by its bare name from its own folder, as a user in that folder would.
+            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(BinDir, "PlugInInfo.exe") + "\" -sort SamplePlugIn.dll")
             {
+                WorkingDirectory = sampleDir,
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,

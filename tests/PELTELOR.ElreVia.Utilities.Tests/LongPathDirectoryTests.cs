@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -106,6 +107,25 @@ namespace PELTELOR.ElreVia.Utilities.Tests
         }
 
         [Fact]
+        public void PatternsMatchAsWin32WildcardsDo()
+        {
+            foreach (string name in new[] { "README", "[1].txt", "1.txt", "Ab.TXT" })
+                File.WriteAllText(InRoot(name), name);
+
+            Assert.Equal(4, LongPathDirectory.GetFiles(_root, "*.*", SearchOption.TopDirectoryOnly).Length);
+            Assert.Equal(new[] { "[1].txt" }, Relative(LongPathDirectory.GetFiles(_root, "[1].txt", SearchOption.TopDirectoryOnly)));
+            Assert.Equal(new[] { "Ab.TXT" }, Relative(LongPathDirectory.GetFiles(_root, "?B*.txt", SearchOption.TopDirectoryOnly)));
+        }
+
+        [Fact]
+        public void DanglingLinkIsSkippedWithoutError()
+        {
+            Process.Start("ln", $"-s \"{InRoot("gone")}\" \"{InRoot("link.lnk")}\"").WaitForExit();
+
+            Assert.Empty(LongPathDirectory.GetFiles(_root, "*.lnk", SearchOption.TopDirectoryOnly));
+        }
+
+        [Fact]
         public void MissingDirectoryThrowsAtTheCallOrIsIgnoredWhereAsked()
         {
             string missing = InRoot("missing");
@@ -125,6 +145,13 @@ namespace PELTELOR.ElreVia.Utilities.Tests
             string tree = MakeTree();
             File.SetAttributes(InRoot("tree", "a.txt"), FileAttributes.ReadOnly);
             File.SetAttributes(InRoot("tree", "src"), FileAttributes.Directory | FileAttributes.ReadOnly);
+
+            // Without bChangePermissions the read-only folder, then the read-only file, refuse deletion.
+            Assert.Throws<UnauthorizedAccessException>(() => LongPathDirectory.Delete(tree, bRecursive: true));
+            Assert.True(Directory.Exists(InRoot("tree", "src")));
+            File.SetAttributes(InRoot("tree", "src"), FileAttributes.Directory);
+            Assert.Throws<UnauthorizedAccessException>(() => LongPathDirectory.Delete(tree, bRecursive: true));
+            Assert.True(File.Exists(InRoot("tree", "a.txt")));
 
             LongPathDirectory.Delete(tree, bRecursive: true, bChangePermissions: true);
             Assert.False(Directory.Exists(tree));
