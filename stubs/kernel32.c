@@ -200,13 +200,6 @@ static uint32_t attributes_of(const struct stat *st)
     return attributes ? attributes : FILE_ATTRIBUTE_NORMAL;
 }
 
-/* Win32 refuses to delete an entry with the read-only attribute, whoever asks. */
-static int is_read_only(const char *path)
-{
-    struct stat st;
-    return stat(path, &st) == 0 && (attributes_of(&st) & FILE_ATTRIBUTE_READONLY);
-}
-
 /* Win32 wildcards: '*' any run of characters, '?' one character, the rest compared
    case-insensitively; "*.*" matches every name, also one without a dot. */
 static int matches(const char *pattern, const char *name)
@@ -254,24 +247,27 @@ int CreateDirectoryW(const WCHAR *lpPathName, void *lpSecurityAttributes)
     return finish(mkdir(path, 0777) == 0, errno, path);
 }
 
-int RemoveDirectoryW(const WCHAR *lpPathName)
+/* Deletes with remove_entry (rmdir or unlink); Win32 refuses to delete an entry with the
+   read-only attribute, whoever asks. */
+static int delete_entry(const WCHAR *lpName, int (*remove_entry)(const char *))
 {
-    char *path = to_posix_path(lpPathName);
+    char *path = to_posix_path(lpName);
+    struct stat st;
     if (!path)
         return finish(0, ENOMEM, NULL);
-    if (is_read_only(path))
+    if (stat(path, &st) == 0 && (attributes_of(&st) & FILE_ATTRIBUTE_READONLY))
         return finish(0, EACCES, path);
-    return finish(rmdir(path) == 0, errno, path);
+    return finish(remove_entry(path) == 0, errno, path);
+}
+
+int RemoveDirectoryW(const WCHAR *lpPathName)
+{
+    return delete_entry(lpPathName, rmdir);
 }
 
 int DeleteFileW(const WCHAR *lpFileName)
 {
-    char *path = to_posix_path(lpFileName);
-    if (!path)
-        return finish(0, ENOMEM, NULL);
-    if (is_read_only(path))
-        return finish(0, EACCES, path);
-    return finish(unlink(path) == 0, errno, path);
+    return delete_entry(lpFileName, unlink);
 }
 
 uint32_t GetFileAttributesW(const WCHAR *lpFileName)
