@@ -1424,7 +1424,7 @@ namespace PELTELOR.ElreVia.Utilities
         private static IList<string> CreateProbingPaths(string baseDir, AssemblyName candidate, string[] gacSearchPath)
         {
             string dllName = candidate.Name + ".dll";
-            string relativeNoGacPath = Path.Combine(candidate.Name, candidate.Version.ToString(), dllName);
+            string relativeNoGacPath = Path.Combine(candidate.Name, candidate.Version?.ToString() ?? string.Empty, dllName);
             string pubToken = GetPublicKeyToken(candidate.GetPublicKeyToken());
 
             // Capacity only: 3 fixed paths plus 2 or 5 per search folder; the two extra

@@ -124,6 +124,8 @@ namespace PELTELOR.ElreVia.Utilities
 					if (b_ownSuccess)
 						// this is the only successful exit path, that does not call Delete*Directory(): So we don't have a proper root dir.
 						return;
+					// A failed child leads to the next attempt, never to the removal of the kept root.
+					continue;
 				}
 				
 				if (bChangePermissions)
@@ -174,7 +176,7 @@ namespace PELTELOR.ElreVia.Utilities
 				Debug.WriteLine ($"Exception in SafeDeleteDir({stDir}):");
 				Debug.WriteLine (e);
 			}
-			Debug.WriteLine ("Could not recover from last exception, giving up on {0}.", stDir);
+			Debug.WriteLine ($"Could not recover from last exception, giving up on {stDir}.");
 			return false;
 		}
 		

@@ -76,8 +76,8 @@ namespace PELTELOR.ElreVia.Utilities
             if (defaultScreen != null)
             {
                 // center to the default screen
-                int centerX = (defaultScreen.Bounds.Width - form.Width) / 2;
-                int centerY = (defaultScreen.Bounds.Height - form.Height) / 2;
+                int centerX = defaultScreen.Bounds.X + (defaultScreen.Bounds.Width - form.Width) / 2;
+                int centerY = defaultScreen.Bounds.Y + (defaultScreen.Bounds.Height - form.Height) / 2;
 
                 if (centerX < defaultScreen.Bounds.X)
                     centerX = defaultScreen.Bounds.X;

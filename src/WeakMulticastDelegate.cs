@@ -44,7 +44,7 @@ namespace PELTELOR.ElreVia.Utilities
         /// <returns>Delegate that is new invocation list.</returns>
         public static WeakMulticastDelegate Combine(WeakMulticastDelegate dlgt1, Delegate dlgt2)
         {
-            if (dlgt2 == null) return null;
+            if (dlgt2 == null) return dlgt1;
             if (dlgt1 == null) return new WeakMulticastDelegate(dlgt2);
             return dlgt1.Combine(dlgt2);
         }
@@ -57,7 +57,7 @@ namespace PELTELOR.ElreVia.Utilities
         /// <returns>Delegate that is new invocation list.</returns>
         public static WeakMulticastDelegate CombineUnique(WeakMulticastDelegate dlgt1, Delegate dlgt2)
         {
-            if (dlgt2 == null) return null;
+            if (dlgt2 == null) return dlgt1;
             if (dlgt1 == null) return new WeakMulticastDelegate(dlgt2);
             return dlgt1.CombineUnique(dlgt2);
         }
@@ -88,7 +88,7 @@ namespace PELTELOR.ElreVia.Utilities
         /// <returns>Delegate modified invocation list.</returns>
         public static WeakMulticastDelegate Remove(WeakMulticastDelegate dlgt1, Delegate dlgt2)
         {
-            if (dlgt1 == null || dlgt2 == null) return (null);
+            if (dlgt1 == null || dlgt2 == null) return (dlgt1);
             return dlgt1.Remove(dlgt2);
         }
 

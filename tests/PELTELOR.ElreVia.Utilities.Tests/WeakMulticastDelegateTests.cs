@@ -115,6 +115,12 @@ namespace PELTELOR.ElreVia.Utilities.Tests
             Assert.Throws<ArgumentNullException>(() => new WeakMulticastDelegate(null));
             Assert.Null(WeakMulticastDelegate.Combine(null, null));
             Assert.Null(WeakMulticastDelegate.Remove(null, new Action(() => { })));
+
+            // A null delegate leaves an existing list as it is.
+            var dlgt = new WeakMulticastDelegate(new Action(() => { }));
+            Assert.Same(dlgt, WeakMulticastDelegate.Combine(dlgt, null));
+            Assert.Same(dlgt, WeakMulticastDelegate.CombineUnique(dlgt, null));
+            Assert.Same(dlgt, WeakMulticastDelegate.Remove(dlgt, null));
         }
     }
 }
