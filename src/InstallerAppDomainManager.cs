@@ -437,7 +437,7 @@ namespace PELTELOR.ElreVia.Utilities
         {
             // Each InnerException level is indented by a further "--", and loader exceptions of a
             // ReflectionTypeLoadException are listed with "->" at the same level.
-            var dumpText = new LStringBuilder();
+            var dumpText = new StringBuilder();
             string indent = "";
             do
             {
@@ -876,7 +876,7 @@ namespace PELTELOR.ElreVia.Utilities
 
             // The returned set holds files listed by the additional-reference attributes; it is
             // used below to skip references that are really part of this plug-in.
-            Set<string> relatedFiles = PrintRelatedFiles(writer, assembly, logEntries, true);
+            HashSet<string> relatedFiles = PrintRelatedFiles(writer, assembly, logEntries, true);
 
             // Resolve all referenced assemblies
             var referencedAssemblies = new List<AssemblyName>(assembly.GetReferencedAssemblies());
@@ -1241,12 +1241,12 @@ namespace PELTELOR.ElreVia.Utilities
             return null;
         }
 
-        private static Set<string> PrintRelatedFiles(XmlWriter writer, Assembly assembly, LogEntryList logentries, bool bRelatedFiles)
+        private static HashSet<string> PrintRelatedFiles(XmlWriter writer, Assembly assembly, LogEntryList logentries, bool bRelatedFiles)
         {
             string stAssemblyDir = Path.GetDirectoryName(assembly.Location);
 
             writer.WriteStartElement("RelatedFiles");
-            var additionalFiles = new Set<string>(StringComparer.OrdinalIgnoreCase);
+            var additionalFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
             if (bRelatedFiles)
             {
@@ -1388,12 +1388,12 @@ namespace PELTELOR.ElreVia.Utilities
                 return new string[0];
             }
 
-            var files = new LList<string>();
+            var files = new List<string>();
             GetFilesRecursively(stBaseDir, parts, 0, files);
             return files;
         }
 
-        private static void GetFilesRecursively(string stBaseDir, string[] patternParts, int level, LList<string> result)
+        private static void GetFilesRecursively(string stBaseDir, string[] patternParts, int level, List<string> result)
         {
             var nextLevel = level + 1;
             var pattern = patternParts[level];
@@ -1806,7 +1806,7 @@ namespace PELTELOR.ElreVia.Utilities
             // A hash set removes members that appear identically on several levels of the base
             // chain; without SortResults the resulting order follows the set, not the declaration
             // order.
-            var strings = new LHashSet<string>();
+            var strings = new HashSet<string>();
 
             Type baseType = type;
             while (baseType != null)

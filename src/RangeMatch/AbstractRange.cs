@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Text;
 
 namespace PELTELOR.ElreVia.Utilities.RangeMatch
 {
@@ -104,7 +105,7 @@ namespace PELTELOR.ElreVia.Utilities.RangeMatch
 
         public override string ToString()
         {
-            LStringBuilder builder = new LStringBuilder();
+            StringBuilder builder = new StringBuilder();
             builder.Append('{');
             foreach (IntervalRange<T> i in _intervals)
             {
