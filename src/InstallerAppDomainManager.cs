@@ -85,7 +85,7 @@ namespace PELTELOR.ElreVia.Utilities
                     {
                         try
                         {
-                            if (AuthFile.Exists(assemblyFilePath))
+                            if (File.Exists(assemblyFilePath))
                             {
                                 Assembly assembly = Assembly.LoadFile(assemblyFilePath);
                                 // An empty string here means the loaded file has no public key
@@ -139,7 +139,7 @@ namespace PELTELOR.ElreVia.Utilities
                     // request without a comma uses the whole name.
                     var assemblyFileName = args.Name.Split(new char[] { ',' })[0] + ".dll";
                     var assemblyFilePath = Path.Combine(privateBinPath, assemblyFileName);
-                    if (AuthFile.Exists(assemblyFilePath))
+                    if (File.Exists(assemblyFilePath))
                         return Assembly.LoadFile(assemblyFilePath);
                 }
                 catch
@@ -155,7 +155,7 @@ namespace PELTELOR.ElreVia.Utilities
                     var requestingAssemblyLoadDir = Path.GetDirectoryName(args.RequestingAssembly.Location);
                     var assemblyFileName = args.Name.Split(new char[] { ',' })[0] + ".dll";
                     var assemblyFilePath = Path.Combine(requestingAssemblyLoadDir, assemblyFileName);
-                    if (AuthFile.Exists(assemblyFilePath))
+                    if (File.Exists(assemblyFilePath))
                         return Assembly.LoadFile(assemblyFilePath);
                 }
                 catch
@@ -186,7 +186,7 @@ namespace PELTELOR.ElreVia.Utilities
                     // The file name is the simple name up to the first comma plus ".dll".
                     var assemblyFileName = args.Name.Split(new char[] { ',' })[0] + ".dll";
                     var assemblyFilePath = Path.Combine(privateBinPath, assemblyFileName);
-                    if (AuthFile.Exists(assemblyFilePath))
+                    if (File.Exists(assemblyFilePath))
                         return Assembly.ReflectionOnlyLoadFrom(assemblyFilePath);
                 }
                 catch
@@ -201,7 +201,7 @@ namespace PELTELOR.ElreVia.Utilities
                     {
                         try
                         {
-                            if (AuthFile.Exists(assemblyFilePath))
+                            if (File.Exists(assemblyFilePath))
                             {
                                 Assembly assembly = Assembly.ReflectionOnlyLoadFrom(assemblyFilePath);
                                 if (assembly.FullName == args.Name)
@@ -249,7 +249,7 @@ namespace PELTELOR.ElreVia.Utilities
                 // during that first load cannot use base-folder probing.
                 resolver.BaseDir = Path.GetDirectoryName(interfaceAssembly.Location);
 
-                using (AuthFileStream outStream = AuthFile.OpenWrite(stOutputFile))
+                using (FileStream outStream = File.Create(stOutputFile))
                 {
                     using (var writer = new XmlTextWriter(outStream, null))
                     {
@@ -288,7 +288,7 @@ namespace PELTELOR.ElreVia.Utilities
             {
                 // Prefix "BIFE|" marks a BadImageFormatException for the reader of the exception
                 // file; every other exception is written without a prefix.
-                using (AuthFileStream exceptionStream = AuthFile.OpenWrite(stExceptionFile))
+                using (FileStream exceptionStream = File.Create(stExceptionFile))
                 {
                     using (var writer = new StreamWriter(exceptionStream))
                         writer.Write("BIFE|" + GetExceptionText(ex));
@@ -297,7 +297,7 @@ namespace PELTELOR.ElreVia.Utilities
             }
             catch (Exception ex)
             {
-                using (AuthFileStream exceptionStream = AuthFile.OpenWrite(stExceptionFile))
+                using (FileStream exceptionStream = File.Create(stExceptionFile))
                 {
                     using (var writer = new StreamWriter(exceptionStream))
                         writer.Write(GetExceptionText(ex));
@@ -324,7 +324,7 @@ namespace PELTELOR.ElreVia.Utilities
                 Assembly plugInAssembly = Assembly.LoadFrom(stPlugInPath);
                 resolver.BaseDir = Path.GetDirectoryName(plugInAssembly.Location);
 
-                using (AuthFileStream outStream = AuthFile.OpenWrite(stOutputFile))
+                using (FileStream outStream = File.Create(stOutputFile))
                 {
                     using (var writer = new XmlTextWriter(outStream, null))
                     {
@@ -337,7 +337,7 @@ namespace PELTELOR.ElreVia.Utilities
             }
             catch (BadImageFormatException ex)
             {
-                using (var exceptionStream = AuthFile.OpenWrite(stExceptionFile))
+                using (var exceptionStream = File.Create(stExceptionFile))
                 {
                     using (var writer = new StreamWriter(exceptionStream))
                         writer.Write("BIFE|" + GetExceptionText(ex));
@@ -346,7 +346,7 @@ namespace PELTELOR.ElreVia.Utilities
             }
             catch (Exception ex)
             {
-                using (AuthFileStream exceptionStream = AuthFile.OpenWrite(stExceptionFile))
+                using (FileStream exceptionStream = File.Create(stExceptionFile))
                 {
                     using (var writer = new StreamWriter(exceptionStream))
                         writer.Write(GetExceptionText(ex));
@@ -391,7 +391,7 @@ namespace PELTELOR.ElreVia.Utilities
                     }
                 }
 
-                using (AuthFileStream outputFileStream = AuthFile.OpenWrite(outputFile))
+                using (FileStream outputFileStream = File.Create(outputFile))
                 {
                     using (var writer = new XmlTextWriter(outputFileStream, null))
                     {
@@ -411,7 +411,7 @@ namespace PELTELOR.ElreVia.Utilities
             // "path:text" or "path:BIFE|text".
             if (exceptionList.Any())
             {
-                using (var exceptionStream = AuthFile.OpenWrite(exceptionFile))
+                using (var exceptionStream = File.Create(exceptionFile))
                 {
                     using (var writer = new StreamWriter(exceptionStream))
                     {
@@ -550,7 +550,7 @@ namespace PELTELOR.ElreVia.Utilities
                 string stCodebase = VerifyCodebaseRoot(itfAssembly.Key.FullName, itfAssembly.Value);
 
                 IEnumerable<string> exportedTypes;
-                using (var fs = AuthFile.OpenRead(itfAssembly.Value.Location))
+                using (var fs = File.OpenRead(itfAssembly.Value.Location))
                 {
                     using (var peReader = new PEReader(fs))
                     {
@@ -984,7 +984,7 @@ namespace PELTELOR.ElreVia.Utilities
 
                 foreach (var path in paths)
                 {
-                    if (AuthFile.Exists(path))
+                    if (File.Exists(path))
                     {
                         try
                         {
@@ -1005,7 +1005,7 @@ namespace PELTELOR.ElreVia.Utilities
                                     continue;
                                 }
 
-                                using (AuthFileStream fs = AuthFile.OpenRead(path))
+                                using (FileStream fs = File.OpenRead(path))
                                 {
                                     using (var reader = new PEReader(fs))
                                     {
@@ -1295,7 +1295,7 @@ namespace PELTELOR.ElreVia.Utilities
                                 else
                                 {
                                     string filePath = Path.Combine(stAssemblyDir, referencedFile);
-                                    if (AuthFile.Exists(filePath))
+                                    if (File.Exists(filePath))
                                     {
                                         additionalFiles.Add(filePath);
                                         writer.WriteElementString("LinkedResource", referencedFile);
@@ -1360,7 +1360,7 @@ namespace PELTELOR.ElreVia.Utilities
                 }
 
                 string stSatelliteAssemblyPath = Path.Combine(stAssemblyDir, targetCulture.Name, stSatelliteFileName);
-                if (AuthFile.Exists(stSatelliteAssemblyPath))
+                if (File.Exists(stSatelliteAssemblyPath))
                 {
                     try
                     {
