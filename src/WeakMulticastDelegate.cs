@@ -21,7 +21,7 @@ namespace PELTELOR.ElreVia.Utilities
         /// Next node of a singly linked invocation list; this node is the head and new entries are
         /// inserted right after it.
         /// </summary>
-        private WeakMulticastDelegate _previous;
+        private WeakMulticastDelegate _next;
 
         public WeakMulticastDelegate(Delegate dlgt)
         {
@@ -69,8 +69,8 @@ namespace PELTELOR.ElreVia.Utilities
         private WeakMulticastDelegate Combine(Delegate dlgt)
         {
             WeakMulticastDelegate newMDlgt = new WeakMulticastDelegate(dlgt);
-            newMDlgt._previous = _previous;
-            _previous = newMDlgt;
+            newMDlgt._next = _next;
+            _next = newMDlgt;
 
             return (this);
         }
@@ -101,15 +101,15 @@ namespace PELTELOR.ElreVia.Utilities
                 object trgt = GetSafeTarget(_wr);
                 if (trgt != null && trgt == dlgt.Target && _method == dlgt.Method)
                 {
-                    return (_previous);
+                    return (_next);
                 }
             }
             else if (_wr == null && dlgt.Target == null && _method == dlgt.Method)
             {
-                return (_previous);
+                return (_next);
             }
 
-            WeakMulticastDelegate cur = _previous;
+            WeakMulticastDelegate cur = _next;
             WeakMulticastDelegate prev = this;
             // Only the first matching node is removed, as with Delegate.Remove.
             while (cur != null)
@@ -119,19 +119,19 @@ namespace PELTELOR.ElreVia.Utilities
                     object trgt = GetSafeTarget(cur._wr);
                     if (trgt != null && trgt == dlgt.Target && cur._method == dlgt.Method)
                     {
-                        prev._previous = cur._previous;
+                        prev._next = cur._next;
                         break;
                     }
                 }
                 else if (cur._method == dlgt.Method)
                 {
                     // remove it!
-                    prev._previous = cur._previous;
+                    prev._next = cur._next;
                     break;
                 }
 
                 prev = cur;
-                cur = cur._previous;
+                cur = cur._next;
             }
 
             return (this);
@@ -166,8 +166,8 @@ namespace PELTELOR.ElreVia.Utilities
                         }
                         else if (prev != null)
                         {
-                            prev._previous = cur._previous;
-                            cur = cur._previous;
+                            prev._next = cur._next;
+                            cur = cur._next;
                             continue;
                         }
                     }
@@ -177,7 +177,7 @@ namespace PELTELOR.ElreVia.Utilities
                     }
 
                     prev = cur;
-                    cur = cur._previous;
+                    cur = cur._next;
                 }
             }
             catch (TargetInvocationException ex)
@@ -222,8 +222,8 @@ namespace PELTELOR.ElreVia.Utilities
                     }
                     else if (prev != null)
                     {
-                        prev._previous = cur._previous;
-                        cur = cur._previous;
+                        prev._next = cur._next;
+                        cur = cur._next;
                         continue;
                     }
                 }
@@ -240,7 +240,7 @@ namespace PELTELOR.ElreVia.Utilities
                 }
 
                 prev = cur;
-                cur = cur._previous;
+                cur = cur._next;
             }
         }
         /// <summary>
