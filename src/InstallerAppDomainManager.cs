@@ -682,11 +682,11 @@ namespace PELTELOR.ElreVia.Utilities
             // With sorting on, no log entries are written at all, only the empty element.
             if (!SortResults)
             {
-                foreach (var LogEntry in logEntries)
+                foreach (var logEntry in logEntries)
                 {
                     writer.WriteStartElement("LogEntry");
-                    writer.WriteAttributeString("type", LogEntry.Type.ToString());
-                    writer.WriteString(LogEntry.Text);
+                    writer.WriteAttributeString("type", logEntry.Type.ToString());
+                    writer.WriteString(logEntry.Text);
                     writer.WriteEndElement();
                 }
             }
@@ -1075,7 +1075,7 @@ namespace PELTELOR.ElreVia.Utilities
                     try
                     {
                         loadedAssembly = Assembly.Load(forbidden.FullName);
-                        text += string.Format(" However, the Assembly was found in the Global Assembly Cache.");
+                        text += " However, the Assembly was found in the Global Assembly Cache.";
                         failedButFoundInGac.Add(forbidden.FullName);
                         logEntries.AddWarning(text);                                
                     }
@@ -1262,7 +1262,7 @@ namespace PELTELOR.ElreVia.Utilities
                         }
 
                         IList<string> referencedFiles = attr.ReferencedFiles;
-                        bool isLists = attr.UsePatternMatching;
+                        bool usePatternMatching = attr.UsePatternMatching;
                         bool isOptional = attr.Optional;
 
                         foreach (var referencedFile in referencedFiles)
@@ -1275,10 +1275,10 @@ namespace PELTELOR.ElreVia.Utilities
                                 {
                                     logentries.AddError(string.Format("While checking the additional references for Assembly {0}, the absolute path '{1}' was found, only relative paths are allowed.", assembly.Location, referencedFile));
                                 }
-                                else if (isLists)
+                                else if (usePatternMatching)
                                 {
-                                    var referencedFiles2 = GetFilesRecursively(stAssemblyDir, referencedFile);
-                                    foreach (var file in referencedFiles2)
+                                    var matchingFiles = GetFilesRecursively(stAssemblyDir, referencedFile);
+                                    foreach (var file in matchingFiles)
                                     {
                                         additionalFiles.Add(file);
                                         var element = GetRelativePath(stAssemblyDir, file);
@@ -1287,7 +1287,7 @@ namespace PELTELOR.ElreVia.Utilities
 
                                     // A pattern that matches nothing is an error unless the
                                     // attribute is optional.
-                                    if (referencedFiles2.Count == 0 && !isOptional)
+                                    if (matchingFiles.Count == 0 && !isOptional)
                                     {
                                         logentries.AddError(string.Format("While checking the additional references for Assembly {0}, the wildcard '{1}' did not match any files.", assembly.Location, referencedFile));
                                     }
@@ -1535,7 +1535,7 @@ namespace PELTELOR.ElreVia.Utilities
 
             Guid typeGuid = Guid.Empty;
             string stTypeItf = null;
-            string stTypeFrowarderFrom = null;
+            string stTypeForwardedFrom = null;
 
             // Is the type implementing TypeGuidAttribute?
             object[] attrs = type.GetCustomAttributes(false);
@@ -1571,7 +1571,7 @@ namespace PELTELOR.ElreVia.Utilities
                             MethodInfo methodForwardedFrom = getterforwardedFrom != null ? getterforwardedFrom.GetGetMethod() : null;
                             if (methodForwardedFrom != null)
                             {
-                                stTypeFrowarderFrom = (string)methodForwardedFrom.Invoke(attr, null);
+                                stTypeForwardedFrom = (string)methodForwardedFrom.Invoke(attr, null);
                             }
                             break;
                     }
@@ -1591,8 +1591,8 @@ namespace PELTELOR.ElreVia.Utilities
                 writer.WriteElementString("SystemItf", stTypeItf);
             if (forwarded)
                 writer.WriteElementString("TypeForwardedTo", type.Assembly.FullName);
-            if (stTypeFrowarderFrom != null)
-                writer.WriteElementString("TypeForwardedFrom", stTypeFrowarderFrom);
+            if (stTypeForwardedFrom != null)
+                writer.WriteElementString("TypeForwardedFrom", stTypeForwardedFrom);
 
             if (bInterfaceComponent)
             {
@@ -1780,15 +1780,11 @@ namespace PELTELOR.ElreVia.Utilities
                 return null;
             }
 
-            var strings = new List<string>();
-
             MethodInfo invokeMethod = type.GetMethod("Invoke");
-            strings.Add(GetMemberString(invokeMethod));
 
-            string stTextDump = strings[0];
             // A delegate checksum covers only the Invoke signature, so adding or renaming
             // BeginInvoke/EndInvoke or constructors does not change it.
-            return stTextDump.GetHashCode();
+            return GetMemberString(invokeMethod).GetHashCode();
         }
 
         private static string[] CalculateClassChecksum(Type type)

@@ -69,11 +69,11 @@ namespace PELTELOR.ElreVia.Utilities.SignedZipArchive
         /// Hashes from the current position up to the given offset, in pieces no larger than the
         /// buffer.
         /// </summary>
-        private void TransformBlocks(long signingBlockOffsetInStream, int BLOCK_SIZE, byte[] input, System.Security.Cryptography.ICryptoTransform sha)
+        private void TransformBlocks(long endPosition, int BLOCK_SIZE, byte[] input, System.Security.Cryptography.ICryptoTransform sha)
         {
-            while (Archive.Position < signingBlockOffsetInStream)
+            while (Archive.Position < endPosition)
             {
-                int bytesToRead = (int)Math.Min(BLOCK_SIZE, signingBlockOffsetInStream - Archive.Position);
+                int bytesToRead = (int)Math.Min(BLOCK_SIZE, endPosition - Archive.Position);
                 if (Archive.Read(input, 0, bytesToRead) < bytesToRead)
                     throw new ArchiveSignatureVerificationException();
                 sha.TransformBlock(input, 0, bytesToRead, input, 0);
