@@ -58,9 +58,9 @@ namespace PELTELOR.ElreVia.Utilities
             Dictionary<string, Assembly> _loadedReflectionAssemblies;
             bool _deferred;
             internal string BaseDir;
-            internal AssemblyReferenceResolver(string[] gacSearchPathes, Dictionary<string, Assembly> loadedAssemblies, Dictionary<string, Assembly> loadedReflectionAssemblies, bool isDeferred = false)
+            internal AssemblyReferenceResolver(string[] gacSearchPaths, Dictionary<string, Assembly> loadedAssemblies, Dictionary<string, Assembly> loadedReflectionAssemblies, bool isDeferred = false)
             {
-                _gacSearchPaths = gacSearchPathes;
+                _gacSearchPaths = gacSearchPaths;
                 _loadedAssemblies = loadedAssemblies;
                 _loadedReflectionAssemblies = loadedReflectionAssemblies;
                 _deferred = isDeferred;
