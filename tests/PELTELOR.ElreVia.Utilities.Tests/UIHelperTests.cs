@@ -79,7 +79,7 @@ namespace PELTELOR.ElreVia.Utilities.Tests
                 UIHelper.AssureFormIsVisibleOnScreen(offScreen);
                 UIHelper.AssureFormIsVisibleOnScreen(onScreen);
 
-                Assert.Equal(new Point(Math.Max(screen.X, (screen.Width - 200) / 2), Math.Max(screen.Y, (screen.Height - 100) / 2)), offScreen.Location);
+                Assert.Equal(new Point(Math.Max(screen.X, screen.X + (screen.Width - 200) / 2), Math.Max(screen.Y, screen.Y + (screen.Height - 100) / 2)), offScreen.Location);
                 Assert.Equal(new Point(screen.X + 10, screen.Y + 10), onScreen.Location);
             }
         }
